@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Generic;
+
+namespace Sellerix.IOC
+{
+	/// <summary>
+	/// This is a struct, but it holds a reference to the list. Copies share the same
+	/// OnActivatedActions.
+	/// </summary>
+	internal struct ResolutionContext
+    {
+        public Type Type { get; }
+        public IContextInner Context { get; }
+        public List<Action<IContext>> OnActivatedActions { get; }
+
+        public ResolutionContext(Type type, IContextInner context)
+        {
+            Type = type;
+            Context = context;
+            OnActivatedActions = new List<Action<IContext>>();
+        }
+    }
+}
