@@ -240,7 +240,7 @@ namespace Sellerix.IOC
             }
 
             // Resolve new implementations
-            var context = new ResolutionContext(genericType, resolutionContext.Context);
+            var context = new ResolutionContext(genericType, resolutionContext.Context, resolutionContext.OnActivatedActions);
             // Each registration is tested against the element type. A registration that resolves
             // adds its instance and also caches it.
             foreach (var registration in _registrations)
@@ -259,7 +259,7 @@ namespace Sellerix.IOC
 
             // Try resolve from parent
             if (_parentContext != null
-                && _parentContext.TryResolve(new ResolutionContext(resolutionContext.Type, resolutionContext.Context), out var parentInstance))
+                && _parentContext.TryResolve(new ResolutionContext(resolutionContext.Type, resolutionContext.Context, resolutionContext.OnActivatedActions), out var parentInstance))
             {
                 arguments[0] = parentInstance;
                 addRange.Invoke(list, arguments);
@@ -327,7 +327,7 @@ namespace Sellerix.IOC
             // asked.
             var resolvedInfo = registration.Resolve(registration.LifetimeScope != LifetimeScope.Singleton
                                                     ? resolutionContext
-                                                    : new ResolutionContext(resolutionContext.Type, this));
+                                                    : new ResolutionContext(resolutionContext.Type, this, resolutionContext.OnActivatedActions));
 
             var owningContext = registration.LifetimeScope != LifetimeScope.Singleton
                                 ? resolutionContext.Context 

@@ -58,7 +58,7 @@ namespace Sellerix.IOC
             for (var i = 0; i < arguments.Length; i++)
             {
                 var context = resolutionContext.Context;
-                if (!context.TryResolve(new ResolutionContext(ctorParams[i].ParameterType, context), out arguments[i]))
+                if (!context.TryResolve(new ResolutionContext(ctorParams[i].ParameterType, context, resolutionContext.OnActivatedActions), out arguments[i]))
                 {
                     throw new MissingDependencyException(ctorParams[i].ParameterType);
                 }
@@ -66,10 +66,6 @@ namespace Sellerix.IOC
 
             var instance = constructor.Invoke(arguments);
             var r = new ResolvedInfo(_implementedTypes, instance, LifetimeScope, _onActivate);
-            
-            // Runs OnActivated right away. The same action is also carried in the ResolvedInfo, so
-            // Context queues it a second time.
-            _onActivate?.Invoke(resolutionContext.Context, r.Instance);
             return r;
         }
 

@@ -13,11 +13,11 @@ namespace Sellerix.IOC
         public IContextInner Context { get; }
         public List<Action<IContext>> OnActivatedActions { get; }
 
-        public ResolutionContext(Type type, IContextInner context)
+        public ResolutionContext(Type type, IContextInner context, List<Action<IContext>> onActivatedActions = null)
         {
             Type = type;
             Context = context;
-            OnActivatedActions = new List<Action<IContext>>();
+            OnActivatedActions = onActivatedActions ?? new List<Action<IContext>>();
         }
     }
 }

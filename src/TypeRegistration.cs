@@ -53,7 +53,7 @@ namespace Sellerix.IOC
                 var context = resolutionContext.Context;
                 // Dependencies go through the requesting context, so scoped dependencies come from
                 // that scope.
-                if (!context.TryResolve(new ResolutionContext(ctorParams[i].ParameterType, context), out arguments[i]))
+                if (!context.TryResolve(new ResolutionContext(ctorParams[i].ParameterType, context, resolutionContext.OnActivatedActions), out arguments[i]))
                 {
                     throw new MissingDependencyException(ctorParams[i].ParameterType);
                 }
@@ -62,9 +62,6 @@ namespace Sellerix.IOC
             var instance = constructor.Invoke(arguments);
 
             var r = new ResolvedInfo(_implementedTypes, instance, LifetimeScope, _onActivate);
-            // Invoked immediately and also returned in ResolvedInfo, so Context can queue the same
-            // action again.
-            _onActivate?.Invoke(resolutionContext.Context, r.Instance);
             return r;
         }
 

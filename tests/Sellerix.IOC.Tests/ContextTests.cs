@@ -113,18 +113,21 @@ namespace Sellerix.IOC.Tests
         [Fact]
         public void AssemblyScanRegistersTheFilteredClasses()
         {
+            var activated = 0;
             var builder = new ContextBuilder();
             builder.RegisterAssemblyTypes(typeof(ScanA).Assembly)
                 .Where(t => t.Namespace == typeof(ScanA).Namespace)
                 .Except<ScanB>()
                 .As<IScanned>()
-                .AsTransient();
+                .AsTransient()
+                .OnActivated((c, o) => activated++);
             builder.RegisterAssemblyTypes(typeof(ScanA).Assembly).Where(t => t == typeof(ScanC));
             var context = builder.Build();
 
             Assert.IsType<ScanA>(Assert.Single(context.Resolve<IEnumerable<IScanned>>()));
             Assert.NotSame(context.Resolve<IScanned>(), context.Resolve<IScanned>());
             Assert.Same(context.Resolve<ScanC>(), context.Resolve<ScanC>());
+            Assert.Equal(3, activated);
         }
 
         [Fact]
@@ -160,6 +163,21 @@ namespace Sellerix.IOC.Tests
             Assert.IsType<FileLog>(child.Resolve<Svc>().Log);
             Assert.Equal(new[] { typeof(ConsoleLog), typeof(FileLog) }, child.Resolve<IEnumerable<ILog>>().Select(l => l.GetType()));
             Assert.Throws<ArgumentException>(() => new ContextBuilder().UseParent(new ForeignContext()));
+        }
+
+        [Fact]
+        public void OnActivatedRunsOnceForEachCreatedInstanceAndItsDependencies()
+        {
+            int log = 0, svc = 0, repo = 0;
+            var builder = new ContextBuilder();
+            builder.Register<ILog>(c => new FileLog()).AsTransient().OnActivated((c, o) => log++);
+            builder.Register<Svc>().AsTransient().OnActivated((c, o) => svc++);
+            builder.RegisterGeneric(typeof(Repo<>)).As(typeof(IRepo<>)).AsTransient().OnActivated((c, o) => repo++);
+            var context = builder.Build();
+
+            context.Resolve<Svc>();
+            context.Resolve<IRepo<int>>();
+            Assert.Equal((2, 1, 1), (log, svc, repo));
         }
 
         [Fact]
