@@ -297,14 +297,17 @@ namespace Sellerix.IOC
             // Try to get already resolved type
             if (_resolvedImplementations.TryGetValue(resolutionContext.Type, out var resolvedInfos))
             {
-                // When several instances are cached for the type, the one added last wins.
-                var last = resolvedInfos[resolvedInfos.Count - 1];
-                instance = last.resolvedInfo.Instance;
+                // The instance of the newest registration here that can build the type, the one that
+                // Resolve picks; with none here (Scoped instances of a parent's registrations), the
+                // first cached, since instances are cached newest registration first.
+                var newest = Array.Find(_registrations, r => r.CouldResolveType(resolutionContext.Type));
+                var cached = resolvedInfos.Find(i => newest == null || ReferenceEquals(i.registration, newest));
+                instance = cached.resolvedInfo.Instance;
 
                 // Scoped and other non-singleton cache entries belong to the context that created
                 // them. A child asking the parent must not receive them.
-                if (last.resolvedInfo.LifetimeScope == LifetimeScope.Singleton
-                    || ReferenceEquals(resolutionContext.Context, this))
+                if (cached.registration != null && (cached.resolvedInfo.LifetimeScope == LifetimeScope.Singleton
+                    || ReferenceEquals(resolutionContext.Context, this)))
                 {
                     return true;
                 }

@@ -19,6 +19,7 @@ namespace Sellerix.IOC.Tests
             var context = builder.Build();
 
             Assert.IsType<ConsoleLog>(context.Resolve<ILog>());
+            Assert.Equal(2, context.Resolve<IEnumerable<ILog>>().Count());
             Assert.Same(context.Resolve<ConsoleLog>(), context.Resolve(typeof(ILog)));
             Assert.Same(context.Resolve<ILog>(), context.Resolve<Svc>().Log);
             Assert.Throws<InvalidOperationException>(() => builder.Register<FileLog>().As<IDisposable>());
@@ -134,7 +135,7 @@ namespace Sellerix.IOC.Tests
         public void EnumerableFuncAndLazyAreResolvedImplicitly()
         {
             var builder = new ContextBuilder();
-            builder.Register<FileLog>().As<ILog>().AsTransient();
+            builder.Register<FileLog>().As<ILog>();
             builder.Register<ConsoleLog>().As<ILog>().AsTransient();
             builder.Register<Holder>();
             var context = builder.Build();
