@@ -56,7 +56,7 @@ namespace Sellerix.IOC
             var genericParams = resolutionContext.Type.GetGenericArguments();
             var instance = _factory(resolutionContext.Context, genericParams);
 
-            return new ResolvedInfo(_implementedTypes, instance, LifetimeScope, _onActivated);
+            return new ResolvedInfo(new[] { resolutionContext.Type }, instance, LifetimeScope, _onActivated);
         }
     }
 }

@@ -65,7 +65,7 @@ namespace Sellerix.IOC
             }
 
             var instance = constructor.Invoke(arguments);
-            var r = new ResolvedInfo(_implementedTypes, instance, LifetimeScope, _onActivate);
+            var r = new ResolvedInfo(new[] { resolutionContext.Type }, instance, LifetimeScope, _onActivate);
             return r;
         }
 

@@ -88,27 +88,24 @@ namespace Sellerix.IOC.Tests
         }
 
         [Fact]
-        public void OpenGenericIsClosedOverTheRequestedTypeWithItsDependencies()
+        public void OpenGenericsAreClosedOverTheRequestedTypeAndKeepTheirLifetime()
         {
             var builder = new ContextBuilder();
             builder.Register<FileLog>().As<ILog>();
             builder.RegisterGeneric(typeof(Repo<>)).As(typeof(IRepo<>));
+            builder.RegisterGeneric(typeof(Repo<>)).AsTransient();
+            builder.RegisterGeneric((c, args) => Activator.CreateInstance(typeof(List<>).MakeGenericType(args))).As(typeof(IList<>));
             var context = builder.Build();
 
             var repo = Assert.IsType<Repo<int>>(context.Resolve<IRepo<int>>());
             Assert.IsType<FileLog>(repo.Log);
+            Assert.Same(repo, context.Resolve<IRepo<int>>());
+            Assert.IsType<Repo<string>>(context.Resolve<IRepo<string>>());
+            Assert.NotSame(context.Resolve<Repo<int>>(), context.Resolve<Repo<int>>());
+            var list = Assert.IsType<List<string>>(context.Resolve<IList<string>>());
+            Assert.Same(list, context.Resolve<IList<string>>());
             Assert.Throws<ArgumentException>(() => builder.RegisterGeneric(typeof(Repo<>)).As(typeof(IRepo<int>)));
             Assert.Throws<InvalidOperationException>(() => builder.RegisterGeneric(typeof(Repo<>)).As(typeof(IList<>)));
-        }
-
-        [Fact]
-        public void GenericFactoryGetsTheRequestedTypeArguments()
-        {
-            var builder = new ContextBuilder();
-            builder.RegisterGeneric((c, args) => Activator.CreateInstance(typeof(List<>).MakeGenericType(args))).As(typeof(IList<>));
-            var context = builder.Build();
-
-            Assert.IsType<List<string>>(context.Resolve<IList<string>>());
         }
 
         [Fact]
