@@ -42,7 +42,7 @@ namespace Sellerix.IOC
             // The mapping function can return any types, so the assignability filter from As(Type)
             // is cleared. Otherwise an earlier As(Type) would still limit the scan.
             _implementationTypesFilter = null;
-            _typesImplementationFactory = t => new[] { func(t) };
+            _typesImplementationFactory = t => func(t) is Type serviceType ? new[] { serviceType } : null;
             return this;
         }
 

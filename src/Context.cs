@@ -239,13 +239,22 @@ namespace Sellerix.IOC
                 resolvedInfos = new List<(IRegistration registration, ResolvedInfo resolvedInfo)>();
             }
 
+            // A scoped instance is cached in the context that asked (see TryResolveWithRegistration),
+            // which has listed it already.
+            var requesterInfos = resolvedInfos;
+            if (!ReferenceEquals(resolutionContext.Context, this)
+                && !((Context)resolutionContext.Context)._resolvedImplementations.TryGetValue(genericType, out requesterInfos))
+            {
+                requesterInfos = new List<(IRegistration registration, ResolvedInfo resolvedInfo)>();
+            }
+
             // Resolve new implementations
             var context = new ResolutionContext(genericType, resolutionContext.Context, resolutionContext.OnActivatedActions);
             // Each registration is tested against the element type. A registration that resolves
             // adds its instance and also caches it.
             foreach (var registration in _registrations)
             {
-                if (AlreadyResolved(registration, resolvedInfos))
+                if (AlreadyResolved(registration, registration.LifetimeScope == LifetimeScope.Singleton ? resolvedInfos : requesterInfos))
                 {
                     continue;
                 }

@@ -48,6 +48,17 @@ namespace Sellerix.IOC
                     }
                 }
 
+                // The type itself and its open generic base classes match by their definitions too.
+                for (var baseType = _type; baseType != null; baseType = baseType.BaseType)
+
+                {
+                    if (baseType.IsGenericType && baseType.GetGenericTypeDefinition() == @interface)
+
+                    {
+                        return true;
+                    }
+                }
+
                 return false;
             }
 

@@ -151,6 +151,7 @@ namespace Sellerix.IOC.Tests
             var parentBuilder = new ContextBuilder();
             parentBuilder.Register<FileLog>().As<ILog>();
             parentBuilder.Register<Svc>();
+            parentBuilder.Register<Disposable>().AsScoped();
             var parent = parentBuilder.Build();
             var childBuilder = new ContextBuilder().UseParent(parent);
             childBuilder.Register<ConsoleLog>().As<ILog>();
@@ -160,6 +161,10 @@ namespace Sellerix.IOC.Tests
             Assert.Same(parent.Resolve<Svc>(), child.Resolve<Svc>());
             Assert.IsType<FileLog>(child.Resolve<Svc>().Log);
             Assert.Equal(new[] { typeof(ConsoleLog), typeof(FileLog) }, child.Resolve<IEnumerable<ILog>>().Select(l => l.GetType()));
+            var parentScoped = parent.Resolve<Disposable>();
+            var childScoped = Assert.Single(child.Resolve<IEnumerable<Disposable>>());
+            Assert.NotSame(parentScoped, childScoped);
+            Assert.Same(childScoped, Assert.Single(child.Resolve<IEnumerable<Disposable>>()));
             Assert.Throws<ArgumentException>(() => new ContextBuilder().UseParent(new ForeignContext()));
         }
 
@@ -169,13 +174,14 @@ namespace Sellerix.IOC.Tests
             int log = 0, svc = 0, repo = 0;
             var builder = new ContextBuilder();
             builder.Register<ILog>(c => new FileLog()).AsTransient().OnActivated((c, o) => log++);
-            builder.Register<Svc>().AsTransient().OnActivated((c, o) => svc++);
+            builder.Register<Svc>().OnActivated((c, o) => svc++);
             builder.RegisterGeneric(typeof(Repo<>)).As(typeof(IRepo<>)).AsTransient().OnActivated((c, o) => repo++);
             var context = builder.Build();
 
             context.Resolve<Svc>();
             context.Resolve<IRepo<int>>();
-            Assert.Equal((2, 1, 1), (log, svc, repo));
+            new ContextBuilder().UseParent(context).Build().Resolve<IEnumerable<ILog>>();
+            Assert.Equal((3, 1, 1), (log, svc, repo));
         }
 
         [Fact]
