@@ -151,13 +151,13 @@ namespace Sellerix.IOC
             var registrations = new List<IRegistration>();
             foreach (var type in typesForRegister)
             {
-                var definedTypRegistrations = _typesImplementationFactory(type);
+                var implementedTypes = _typesImplementationFactory(type);
                 // A mapping that returns null or an empty array skips the type instead of making a
                 // registration that can never match.
-                if (definedTypRegistrations != null && definedTypRegistrations.Length > 0)
+                if (implementedTypes != null && implementedTypes.Length > 0)
                 {
                     // When no lifetime method was called, _lifetimeScope keeps the enum default.
-                    registrations.Add(new TypeRegistration(type, definedTypRegistrations, _lifetimeScope, _onActivated));
+                    registrations.Add(new TypeRegistration(type, implementedTypes, _lifetimeScope, _onActivated));
                 }
             }
 

@@ -24,10 +24,10 @@ namespace Sellerix.IOC
             _parentContext = parentContext;
             // Only instances registered as container-owned are disposed with this context.
             // Instances built by the context are added later through TakeOwnership.
-            RegisterDisaposableInstances(registrations);
+            RegisterDisposableInstances(registrations);
         }
 
-        private void RegisterDisaposableInstances(IRegistration[] registrations)
+        private void RegisterDisposableInstances(IRegistration[] registrations)
         {
             foreach (var r in registrations)
             {
@@ -61,7 +61,7 @@ namespace Sellerix.IOC
                     throw new MissingDependencyException(type);
                 }
 
-                RunOnActiovatedActions(resolutionContext);
+                RunOnActivatedActions(resolutionContext);
 
                 return instance;
             }
@@ -72,7 +72,7 @@ namespace Sellerix.IOC
                 throw new TypeResolutionException($"Can't resolve type {type}. Exception was thrown!", ex);
             }
 
-            void RunOnActiovatedActions(ResolutionContext context)
+            void RunOnActivatedActions(ResolutionContext context)
             {
                 foreach (var action in context.OnActivatedActions)
                 {
@@ -131,7 +131,7 @@ namespace Sellerix.IOC
             }
 
             var genericType = type.GetGenericArguments()[0];
-            instance = GetFuncOFT(type, genericType, resolutionContext.Context);
+            instance = GetFuncOfT(type, genericType, resolutionContext.Context);
             return true;
         }
 
@@ -139,7 +139,7 @@ namespace Sellerix.IOC
         /// Binds the generic Resolve&lt;T&gt; of the requesting context into a Func&lt;T&gt;. Each
         /// call then resolves again through that context's full pipeline.
         /// </summary>
-        private object GetFuncOFT(Type funcType, Type tType, IContextInner context) =>
+        private object GetFuncOfT(Type funcType, Type tType, IContextInner context) =>
             typeof(Context).GetMethod(nameof(Resolve), Array.Empty<Type>()).MakeGenericMethod(tType).CreateDelegate(funcType, context);
 
         private bool TryResolveLazy(ResolutionContext resolutionContext, out object instance)
@@ -166,7 +166,7 @@ namespace Sellerix.IOC
             var constructor = lazyType.GetConstructor(new[] { funcType });
 
             // The Lazy<T> wraps that Func<T>, so resolution waits until the first Value access.
-            instance = constructor.Invoke(new[] { GetFuncOFT(funcType, arg, resolutionContext.Context) });
+            instance = constructor.Invoke(new[] { GetFuncOfT(funcType, arg, resolutionContext.Context) });
             return true;
         }
 
@@ -222,14 +222,14 @@ namespace Sellerix.IOC
             //Resolve exist implementations 
             if (_resolvedImplementations.TryGetValue(genericType, out var resolvedInfos))
             {
-                foreach (var (Registration, ResolvedInfo) in resolvedInfos)
+                foreach (var (registration, resolvedInfo) in resolvedInfos)
                 {
                     // A cached scoped instance is used only when the request comes from this same
                     // context. Singletons are shared with child contexts.
-                    if (ResolvedInfo.LifetimeScope == LifetimeScope.Singleton
+                    if (resolvedInfo.LifetimeScope == LifetimeScope.Singleton
                         || ReferenceEquals(resolutionContext.Context, this))
                     {
-                        arguments[0] = ResolvedInfo.Instance;
+                        arguments[0] = resolvedInfo.Instance;
                         add.Invoke(list, arguments);
                     }
                 }

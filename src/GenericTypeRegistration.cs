@@ -84,14 +84,14 @@ namespace Sellerix.IOC
             var maxArgsCount = -1;
             foreach (var constructor in constructors)
             {
-                var args2 = constructor.GetParameters();
+                var parameters = constructor.GetParameters();
                 // Takes the public constructor with the most parameters. On a tie the first one
                 // reflection returned wins. Nothing is cached, since each closed type has its own
                 // constructors.
-                if (args2.Length > maxArgsCount)
+                if (parameters.Length > maxArgsCount)
                 {
                     c = constructor;
-                    maxArgsCount = args2.Length;
+                    maxArgsCount = parameters.Length;
                 }
             }
             return c;
