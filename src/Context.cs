@@ -31,8 +31,8 @@ namespace Sellerix.IOC
         {
             foreach (var r in registrations)
             {
-                if ((r as IInstanceRegistration)?.ContainerOwned == true
-                    && (r as IInstanceRegistration)?.Instance is IDisposable d)
+                if (r is IInstanceRegistration instanceRegistration && instanceRegistration.ContainerOwned
+                    && instanceRegistration.Instance is IDisposable d)
                 {
                     _scopeLifetimeObjects.Add(d);
                 }

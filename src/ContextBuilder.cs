@@ -27,9 +27,9 @@ namespace Sellerix.IOC
             return builder;
         }
 
-        public TypeRegistrationBuilder Register<T>(Func<IContext, T> p)
+        public TypeRegistrationBuilder Register<T>(Func<IContext, T> factory)
         {
-            var builder = new TypeRegistrationBuilder<T>(p);
+            var builder = new TypeRegistrationBuilder<T>(factory);
             _registrations.Insert(0, builder);
             return builder;
         }
@@ -41,9 +41,9 @@ namespace Sellerix.IOC
             return builder;
         }
 
-        public AssemblyRegistrationBuilder RegisterAssemblyTypes(params Assembly[] assembly)
+        public AssemblyRegistrationBuilder RegisterAssemblyTypes(params Assembly[] assemblies)
         {
-            var builder = new AssemblyRegistrationBuilder(assembly);
+            var builder = new AssemblyRegistrationBuilder(assemblies);
             _registrations.Insert(0, builder);
             return builder;
         }

@@ -45,8 +45,8 @@ namespace Sellerix.IOC
         {
             // The factory receives the context making the request, which for singletons is the
             // context that owns the registration.
-            var r = _factory(resolutionContext.Context);
-            return new ResolvedInfo(_implementedTypes, r, LifetimeScope, _onActivated);
+            var instance = _factory(resolutionContext.Context);
+            return new ResolvedInfo(_implementedTypes, instance, LifetimeScope, _onActivated);
         }
     }
 }

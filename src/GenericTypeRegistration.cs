@@ -65,8 +65,7 @@ namespace Sellerix.IOC
             }
 
             var instance = constructor.Invoke(arguments);
-            var r = new ResolvedInfo(new[] { resolutionContext.Type }, instance, LifetimeScope, _onActivate);
-            return r;
+            return new ResolvedInfo(new[] { resolutionContext.Type }, instance, LifetimeScope, _onActivate);
         }
 
         private ConstructorInfo FindConstructor(Type requestedType)

@@ -61,8 +61,7 @@ namespace Sellerix.IOC
 
             var instance = constructor.Invoke(arguments);
 
-            var r = new ResolvedInfo(_implementedTypes, instance, LifetimeScope, _onActivate);
-            return r;
+            return new ResolvedInfo(_implementedTypes, instance, LifetimeScope, _onActivate);
         }
 
         private ConstructorInfo FindConstructor()
