@@ -10,25 +10,19 @@ namespace Sellerix.IOC
     public class GenericTypeRegistrationBuilder : TypeRegistrationBuilder, IRegistrationBuilder
     {
         public GenericTypeRegistrationBuilder(Type type)
-
             : base(type)
-
         {
         }
 
         public override TypeRegistrationBuilder As(Type type)
-
         {
             #region Local Functions
 
             bool IsImplementingInterface(Type @interface)
-
             {
                 foreach (var implementedInterface in _type.GetInterfaces())
-
                 {
                     if (implementedInterface == @interface)
-
                     {
                         return true;
                     }
@@ -36,13 +30,9 @@ namespace Sellerix.IOC
                     // A closed interface such as IRepo<int> on the implementation matches the open
                     // IRepo<> by its generic definition, so one constructed form is enough.
                     if (
-
                         implementedInterface.IsGenericType &&
-
                         implementedInterface.GetGenericTypeDefinition() == @interface
-
                     )
-
                     {
                         return true;
                     }
@@ -50,10 +40,8 @@ namespace Sellerix.IOC
 
                 // The type itself and its open generic base classes match by their definitions too.
                 for (var baseType = _type; baseType != null; baseType = baseType.BaseType)
-
                 {
                     if (baseType.IsGenericType && baseType.GetGenericTypeDefinition() == @interface)
-
                     {
                         return true;
                     }
@@ -65,7 +53,6 @@ namespace Sellerix.IOC
             #endregion
 
             if (!type.IsGenericTypeDefinition)
-
             {
                 throw new ArgumentException($"Type {type} must be open generic type", nameof(type));
             }
@@ -73,7 +60,6 @@ namespace Sellerix.IOC
             // Derived builders can switch this check off, as the factory builder does, since its
             // base type is object.
             if (VerifyImplementationTypes && !IsImplementingInterface(type))
-
             {
                 throw new InvalidOperationException($"Type {_type} can't be used as {type} implementation");
             }
@@ -81,7 +67,6 @@ namespace Sellerix.IOC
             // Repeated calls with the same service type leave one entry, so Build never emits
             // duplicates.
             if (!_implementedTypes.Contains(type))
-
             {
                 _implementedTypes.Add(type);
             }
@@ -89,9 +74,7 @@ namespace Sellerix.IOC
             return this;
         }
 
-
         IRegistration[] IRegistrationBuilder.Build()
-
         {
             // With no As call the implementation type registers as itself.
             var interfaceTypes = _implementedTypes.Count == 0 ? new[] {_type} : _implementedTypes.ToArray();
